@@ -49,9 +49,9 @@ internal sealed class ClientChat : IDisposable {
     private void Render() {
         if (transcript is null) return;
         transcript.Clear();
-        using var nameFont = Font(12, FontStyle.Bold);
-        using var textFont = Font(12);
-        using var timeFont = Font(9);
+        var nameFont = Font(12, FontStyle.Bold);
+        var textFont = Font(12);
+        var timeFont = Font(9);
         Message? previous = null;
         foreach (var m in messages) {
             // 5 * 60_000 is five minutes in milliseconds.
@@ -79,10 +79,10 @@ internal sealed class ClientChat : IDisposable {
         window = f;
         try { f.Icon = owner.Icon; } catch { }
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new(18), ColumnCount = 1, RowCount = 4 };
-        layout.RowStyles.Add(new(SizeType.Absolute));
-        layout.RowStyles.Add(new(SizeType.AutoSize, 100));
-        layout.RowStyles.Add(new(SizeType.Percent, 86));
-        layout.RowStyles.Add(new(SizeType.Percent, 50));
+        layout.RowStyles.Add(new(SizeType.AutoSize));
+        layout.RowStyles.Add(new(SizeType.Percent, 100));
+        layout.RowStyles.Add(new(SizeType.Absolute, 86));
+        layout.RowStyles.Add(new(SizeType.Absolute, 50));
         layout.Controls.Add(Label("Message from your technician", 16, true, max: 440), 0, 0);
         transcript = new() { Dock = DockStyle.Fill, ReadOnly = true, DetectUrls = false, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = Font(12) };
         layout.Controls.Add(transcript, 0, 1);

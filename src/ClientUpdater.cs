@@ -39,8 +39,8 @@ internal static class ClientUpdater {
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(10));
             using var response = await http.GetAsync(relay + "/downloads/PrivaFen.exe", HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
-            await using (Stream input = await response.Content.ReadAsStreamAsync(timeout.Token))
-            await using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) {
+            using (Stream input = await response.Content.ReadAsStreamAsync(timeout.Token))
+            using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) {
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 byte[] buffer = new byte[65536];
                 long total = 0;

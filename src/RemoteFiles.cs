@@ -107,7 +107,7 @@ sealed class RemoteFiles(Func<object, Task> send, CancellationToken token) : IDi
 		path = LocalPath(path); var directory = new DirectoryInfo(path); int seen = 0;
 		// Do not interpret the browser path as a filename wildcard, and skip no
 		// entries because of their attributes.
-		foreach (var item in directory.EnumerateFileSystemInfos("*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None, RecurseSubdirectories = false }))
+		foreach (var item in directory.EnumerateFileSystemInfos("*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0, RecurseSubdirectories = false }))
 		{
 			token.ThrowIfCancellationRequested();
 			// Offsets count every enumerated entry, including ones that later fail to describe, so

@@ -1,0 +1,42 @@
+using System.Diagnostics;
+
+namespace PrivaFen.Tests;
+
+/// <summary>Runs the built PrivaFen.exe as a user does, against the relay stand-in, with LocalAppData in a fresh folder.</summary>
+public class RelayTests(Relay relay) : IClassFixture<Relay> {
+    readonly string home = Path.Combine(Path.GetTempPath(), "privafen-" + Guid.NewGuid().ToString("N"));
+
+    Process Start(string exe) {
+        string work = Path.Combine(home, "work");
+        Directory.CreateDirectory(Path.Combine(work, "C:", "box"));
+        var start = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = work };
+        start.EnvironmentVariables["XDG_DATA_HOME"] = home;
+        relay.Forget();
+        return Process.Start(start)!;
+    }
+    static string Type(JsonElement m) => m.GetProperty("type").GetString()!;
+
+    [Fact]
+    public void ClientCarriesFileTransfersThroughTheRelay() {
+        using var client = Start(Path.Combine(Relay.Root, "src/bin/Debug/net48/PrivaFen.exe"));
+        try {
+            relay.Expect("client connected");
+            File.WriteAllText(Path.Combine(home, "work/C:/box/a.txt"), "hello");
+            relay.Type("{'type':'fsList','requestId':'r','path':'C:\\\\box','offset':0}");
+            JsonElement listing = relay.Next();
+            Assert.Equal("fsListing", Type(listing));
+            Assert.Equal("a.txt", listing.GetProperty("entries")[0].GetProperty("name").GetString());
+            relay.Type("{'type':'fsUpload','transferId':'u','path':'C:\\\\box\\\\up.txt','size':6}");
+            Assert.Equal("fsReady", Type(relay.Next()));
+            relay.Type("{'type':'fsChunk','transferId':'u','offset':0,'data':'YWJj'}");
+            relay.Type("{'type':'fsChunk','transferId':'u','offset':3,'data':'ZGVm'}");
+            relay.Type("{'type':'fsFinish','transferId':'u'}");
+            Assert.Equal(["fsAck", "fsAck", "fsDone"], new[] { relay.Next(), relay.Next(), relay.Next() }.Select(Type));
+            Assert.Equal("abcdef", File.ReadAllText(Path.Combine(home, "work/C:/box/up.txt")));
+            relay.Type("{'type':'fsDownload','transferId':'d','path':'C:\\\\box\\\\a.txt'}");
+            Assert.Equal(5, relay.Next().GetProperty("size").GetInt64());
+            relay.Type("{'type':'fsPull','transferId':'d'}");
+            Assert.Equal("aGVsbG8=", relay.Next().GetProperty("data").GetString());
+        } finally { client.Kill(); }
+    }
+}
