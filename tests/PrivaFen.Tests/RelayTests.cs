@@ -17,7 +17,7 @@ public class RelayTests(Relay relay) : IClassFixture<Relay> {
     static string Type(JsonElement m) => m.GetProperty("type").GetString()!;
 
     [Fact]
-    public void ClientCarriesFileTransfersThroughTheRelay() {
+    public void ClientCarriesFileTransfersAndSensorReportsThroughTheRelay() {
         using var client = Start(Path.Combine(Relay.Root, "src/bin/Debug/net48/PrivaFen.exe"));
         try {
             relay.Expect("client connected");
@@ -37,6 +37,12 @@ public class RelayTests(Relay relay) : IClassFixture<Relay> {
             Assert.Equal(5, relay.Next().GetProperty("size").GetInt64());
             relay.Type("{'type':'fsPull','transferId':'d'}");
             Assert.Equal("aGVsbG8=", relay.Next().GetProperty("data").GetString());
+            relay.Type("{'type':'readSensors'}");
+            JsonElement sensors = relay.Next();
+            Assert.Equal("sensors", Type(sensors));
+            var rows = JsonDocument.Parse(sensors.GetProperty("report").GetString()!).RootElement.GetProperty("rows").EnumerateArray();
+            Assert.Contains(rows, r => r.GetProperty("sensor").GetString() == "CPU Total" && r.GetProperty("type").GetString() == "Load");
+            Assert.Contains(rows, r => r.GetProperty("sensor").GetString() == "Memory Available" && r.GetProperty("value").GetSingle() > 0);
         } finally { client.Kill(); }
     }
 }
