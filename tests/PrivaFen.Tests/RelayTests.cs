@@ -45,4 +45,34 @@ public class RelayTests(Relay relay) : IClassFixture<Relay> {
             Assert.Contains(rows, r => r.GetProperty("sensor").GetString() == "Memory Available" && r.GetProperty("value").GetSingle() > 0);
         } finally { client.Kill(); }
     }
+
+    sealed class Percent : IProgress<int> { public int Last = -1; public void Report(int value) => Last = value; }
+
+    [Fact]
+    public async Task UpdaterFindsDownloadsAndVerifiesTheOfferedRelease() {
+        ClientRelease release = (await ClientUpdater.Check(Relay.Address))!;
+        Assert.Equal("1.1.0", release.Version);
+        var progress = new Percent();
+        string path = await ClientUpdater.Download(Relay.Address, release, progress, home);
+        Assert.Equal(100, progress.Last);
+        Assert.Equal(File.ReadAllBytes(Relay.Offered), File.ReadAllBytes(path));
+        var forged = release with { Sha256 = new string('0', 64) };
+        Assert.StartsWith("Update verification failed", (await Assert.ThrowsAsync<IOException>(() => ClientUpdater.Download(Relay.Address, forged, progress, home))).Message);
+        Assert.Equal([path], Directory.GetFiles(home));
+        Assert.Equal("Updates require HTTPS.", (await Assert.ThrowsAsync<IOException>(() => ClientUpdater.Download("http://localhost:8443", release, progress, home))).Message);
+    }
+
+    [Fact]
+    public void InstalledCopyAppliesTheNewerReleaseByItself() {
+        string installed = Path.Combine(home, "FentaTra", "PrivaFen.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
+        File.Copy(Path.Combine(Relay.Root, "src/bin/Debug/net48/PrivaFen.exe"), installed);
+        using var client = Start(installed);
+        try {
+            // The old copy downloads the release, starts it and exits; the new one refreshes the installed copy.
+            Assert.True(client.WaitForExit(60_000));
+            for (int i = 0; i < 300 && FileVersionInfo.GetVersionInfo(installed).FileVersion != "1.1.0.0"; i++) Thread.Sleep(100);
+            Assert.Equal("1.1.0.0", FileVersionInfo.GetVersionInfo(installed).FileVersion);
+        } finally { Process.Start("pkill", "-f " + home)!.WaitForExit(); }
+    }
 }
