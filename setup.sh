@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! dpkg -s mono-complete xvfb xauth openssl >/dev/null 2>&1; then
+  export DEBIAN_FRONTEND=noninteractive
   apt-get update && apt-get install -y mono-complete xvfb xauth openssl
 fi
 bash stubs/Relay/setup-cert.sh
