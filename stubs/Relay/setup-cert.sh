@@ -1,10 +1,15 @@
 #!/usr/bin/env bash
-# Makes the relay stand-in's self-signed localhost certificate (not committed) and has this machine
-# trust it; Mono's certificate store follows update-ca-certificates.
+# Makes the relay stand-in's self-signed localhost certificate once per machine, outside any clone,
+# and has this machine trust it (Mono's store follows update-ca-certificates); then copies it here
+# for the build. Each new one gets its own subject, since Mono's store keeps an older certificate
+# of the same subject in place of a new one.
 set -euo pipefail
-cd "$(dirname "$0")"
-[ -f localhost.pem ] && [ -f /usr/local/share/ca-certificates/fentatra-localhost.crt ] && exit 0
-openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
-  -keyout localhost.key.pem -out localhost.pem 2>/dev/null
-cp localhost.pem /usr/local/share/ca-certificates/fentatra-localhost.crt
-update-ca-certificates >/dev/null
+dir=/usr/local/share/fentatra
+if [ ! -f $dir/localhost.key.pem ]; then
+  mkdir -p $dir
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/O=FentaTra relay stand-in $(date +%s%N)/CN=localhost" \
+    -addext subjectAltName=DNS:localhost -keyout $dir/localhost.key.pem -out $dir/localhost.pem 2>/dev/null
+  cp $dir/localhost.pem /usr/local/share/ca-certificates/fentatra-localhost.crt
+  update-ca-certificates >/dev/null 2>&1
+fi
+cp $dir/localhost.pem $dir/localhost.key.pem "$(dirname "$0")"
