@@ -13,6 +13,7 @@ internal static class Program {
     public static string InstalledCopy => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FentaTra", "PrivaFen.exe");
     /// <summary>The entry assembly, not ProcessPath: under Mono that is the runtime.</summary>
     public static string Self => Assembly.GetEntryAssembly()!.Location;
+    public static bool IsInstalledCopy => string.Equals(Path.GetFullPath(Self), Path.GetFullPath(InstalledCopy), StringComparison.OrdinalIgnoreCase);
 
     [STAThread]
     private static int Main(string[] args) {
@@ -27,8 +28,7 @@ internal static class Program {
 
     private static void RefreshInstalledCopy() {
         string target = InstalledCopy;
-        if (string.Equals(Path.GetFullPath(Self), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase) ||
-            !ClientUpdatePolicy.NeedsInstalledCopy(File.Exists(target) ? FileVersionInfo.GetVersionInfo(target).FileVersion : null, ClientUpdater.CurrentVersion)) return;
+        if (IsInstalledCopy || !ClientUpdatePolicy.NeedsInstalledCopy(File.Exists(target) ? FileVersionInfo.GetVersionInfo(target).FileVersion : null, ClientUpdater.CurrentVersion)) return;
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         // A running installed copy holds the file; the next start tries again.
         try { File.Copy(Self, target, true); } catch (IOException) { }
