@@ -12,7 +12,7 @@ static class SensorReader
 		// below rely on.
 		using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
 		timeout.CancelAfter(TimeSpan.FromSeconds(20));
-		using var process = new Process{StartInfo=new(System.Reflection.Assembly.GetEntryAssembly()!.Location,"--read-sensors"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true}};
+		using var process = new Process{StartInfo=new(Program.Self,"--read-sensors"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true}};
 		try
 		{
 			process.Start();

@@ -18,8 +18,8 @@ public sealed class Hardware(string name, Action<Hardware> update) {
     public List<Sensor> Sensors { get; } = [];
     public void Update() => update(this);
     internal void Set(string sensor, SensorType type, float? value) {
-        var s = Sensors.Find(x => x.Name == sensor) ?? new Sensor(sensor, type);
-        if (!Sensors.Contains(s)) Sensors.Add(s);
+        var s = Sensors.Find(x => x.Name == sensor);
+        if (s is null) Sensors.Add(s = new(sensor, type));
         s.Value = value;
     }
 }
