@@ -21,12 +21,15 @@ public class ChatTests {
         chat.Receive(Message("tech", "Ann", "One moment", 360_000));
         chat.Receive(Message("tech", "Ann", "Back", 360_001 + 5 * 60_000));
         Form window = Window()!;
-        string transcript = Find<RichTextBox>(window).Text;
+        var box = Find<RichTextBox>(window);
+        string transcript = box.Text;
         // Within five minutes Ann's messages share a header; the one after that starts a new one.
         Assert.Equal(3, transcript.Split(["Ann  "], StringSplitOptions.None).Length);
         Assert.StartsWith("You  ", transcript);
         var input = Find<TextBox>(window);
         var reply = Find<Button>(window);
+        // The title shows above the transcript, and the transcript, not the input, takes the spare height.
+        Assert.True(Find<Label>(window).Bottom <= box.Top && box.Height > input.Height);
         input.Text = "   ";
         reply.PerformClick();
         Assert.Empty(sent);
