@@ -66,18 +66,18 @@ sealed class RemoteFiles(Func<object, Task> send, CancellationToken token) : IDi
 					// Empty chunks are rejected, and a chunk may not push the total past the
 					// announced size, so at most size bytes are ever written.
 					if (chunk.Length == 0 || chunk.Length > 65536 || position + chunk.Length > size) throw new IOException("Invalid transfer chunk.");
-					await stream!.WriteAsync(chunk, token); position += chunk.Length; await send(new { type = "fsAck", transferId = id, offset = position }); break;
+					await stream.WriteAsync(chunk, token); position += chunk.Length; await send(new { type = "fsAck", transferId = id, offset = position }); break;
 				// Finish is accepted only once exactly the announced size has arrived; an earlier
 				// finish reaches the default case and aborts the transfer.
 				case "fsFinish" when upload && position == size:
 					// Flush the bytes before moving them under the requested name.
-					await stream!.FlushAsync(token); stream.Dispose(); stream = null; token.ThrowIfCancellationRequested();
+					await stream.FlushAsync(token); stream.Dispose(); stream = null; token.ThrowIfCancellationRequested();
 					// A same-name file created meanwhile aborts the move instead of
 					// being overwritten.
 					File.Move(temporary, destination, false); temporary = ""; string complete = id; Cleanup(); await send(new { type = "fsDone", transferId = complete }); break;
 				case "fsPull" when !upload:
 					// One chunk is read per request, so no read-ahead buffer accumulates.
-					byte[] buffer = new byte[65536]; int read = await stream!.ReadAsync(buffer, token);
+					byte[] buffer = new byte[65536]; int read = await stream.ReadAsync(buffer, token);
 					// A zero-byte read before the recorded length was sent means the file shrank
 					// after it was opened.
 					if (read == 0) { if (position != size) throw new IOException("File changed during transfer."); string finished = id; Cleanup(); await send(new { type = "fsDone", transferId = finished }); break; }
